@@ -170,6 +170,7 @@ namespace Welririx.UI.Web
           return created + (Result)procedure.Invoke(applet, Bind(procedure.GetParameters(), args));
         reason = created.IsSuccess ? "no such event procedure" : created.Message;
       }
+      // Server.Transfer ends the request with a ThreadAbortException: it goes on up.
       catch (Exception e) when (!((e.InnerException ?? e) is ThreadAbortException))
       {
         reason = (e.InnerException ?? e).Message;
@@ -183,7 +184,7 @@ namespace Welririx.UI.Web
       for (int i = 0; i < parameters.Length; i++)
       {
         Type type = parameters[i].ParameterType;
-        if (i == parameters.Length - 1 && type.IsArray && !(args.Length == parameters.Length && type.IsInstanceOfType(args[i])))
+        if (i == parameters.Length - 1 && type.IsArray)
         {
           Array rest = Array.CreateInstance(type.GetElementType(), Math.Max(args.Length - i, 0));
           for (int j = 0; j < rest.Length; j++)

@@ -90,10 +90,11 @@ namespace Welririx.UI.Web
         return new Result(false, "no applet " + context.Moniker.MonikerName + " is loaded");
       if (string.IsNullOrEmpty(context.InstanceId))
         context.InstanceId = Guid.NewGuid().ToString("N");
-      instance = context.Page.Session[SessionKey(context)] as MethodSet;
+      string key = SessionKey(context);
+      instance = context.Page.Session[key] as MethodSet;
       bool isNew = instance == null;
       if (isNew)
-        context.Page.Session[SessionKey(context)] = instance = (MethodSet)Activator.CreateInstance(type);
+        context.Page.Session[key] = instance = (MethodSet)Activator.CreateInstance(type);
       instance.Context = context;
       return isNew ? instance.InitialLoad() : Result.Success;
     }
@@ -225,11 +226,10 @@ namespace Welririx.UI.Web.Events
     }
   }
 
-  public class CmdRenderViewIndependentScript : Command
+  public class CmdRenderViewIndependentScript : CmdRenderScript
   {
-    public CmdRenderViewIndependentScript(string script)
+    public CmdRenderViewIndependentScript(string script) : base(script)
     {
-      Script = script;
     }
   }
 

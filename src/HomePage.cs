@@ -165,8 +165,7 @@ namespace Welririx.Home
 
     public Result CheckForAlerts(string userConfigId)
     {
-      Result res = Result.Success;
-      return res;
+      return Result.Success;
     }
 
     public Result About()

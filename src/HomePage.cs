@@ -177,10 +177,10 @@ namespace Welririx.Home
       string rev = postVersionPieces.LastOrDefault();
       string copyright = thisAssmRef.Copyright;
 
-      Match processYearRegex = Regex.Match(copyright, @"(2\d\d\d)"); 
+      Match copyrightYearMatch = Regex.Match(copyright, @"(2\d\d\d)"); 
       string yearCopyright = DateTime.Now.Year.ToString();
-      if (processYearRegex.Success)
-        yearCopyright = processYearRegex.Groups[0].Value;
+      if (copyrightYearMatch.Success)
+        yearCopyright = copyrightYearMatch.Groups[0].Value;
 
       var versionSysInfo = ServerApplication.NewComponent<ISystemInformation>();
       var dateResult = versionSysInfo.Load<ISystemInformation>(x => x.Key == "version");
